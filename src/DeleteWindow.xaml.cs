@@ -73,7 +73,7 @@ public partial class DeleteWindow : Window
             var code = CodeBox.Text.Trim();
             ServerStatus.Text = "Consultando el servidor...";
             // Scanning runs off the UI thread; the UI only sees the snapshot after it completes.
-            var snap = await Task.Run(() => DeletionService.Scan(_serverRoot, code));
+            var snap = await Task.Run(() => DeletionService.Scan(_serverRoot, code, CancellationToken.None));
             _snapshot = snap;
             foreach (var file in snap.LooseFiles.Concat(snap.FolderFiles))
             {
@@ -258,7 +258,8 @@ public partial class DeleteWindow : Window
                 _snapshot,
                 loose,
                 folder,
-                _config));
+                _config,
+                CancellationToken.None));
             Result = result;
             ServerStatus.Text = $"Fotos sueltas retiradas: {result.LooseFilesArchived}; " +
                 $"archivos en carpeta: {result.FolderFilesArchived}; " +

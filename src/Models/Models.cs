@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Text.Json.Serialization;
 
 namespace TelviVo.Models;
 
@@ -119,3 +120,57 @@ public sealed record WorkProgress(int Done, int Total, string FileName) {
 
 /// <summary>Fotografía de qué parecía el origen al completar la lectura.</summary>
 public sealed record SourceSnapshot(List<string> TopLevelImageNames, List<FolderEntry> Folders);
+
+/// <summary>Preferencias guardadas en config.json.</summary>
+public sealed class AppConfig {
+    public string SourcePath { get; set; } = "";
+    public string DestinationPath { get; set; } = "";
+    /// <summary>
+    /// A first start has no config.json, so the operator starts as the Windows user.
+    /// </summary>
+    public string OperatorName { get; set; } = Environment.UserName;
+    public string Theme { get; set; } = "Claro";
+    public string AuditApiUrl { get; set; } = "";
+    public string AuditApiKeyProtected { get; set; } = "";
+}
+
+/// <summary>Un registro del historial web.</summary>
+public sealed class AuditEntry {
+    /// <summary>
+    /// Defaults to now, since DeletionService builds entries without setting it.
+    /// </summary>
+    public DateTimeOffset Timestamp { get; set; } = DateTimeOffset.Now;
+    public string OperatorName { get; set; } = "";
+    public string WindowsUser { get; set; } = "";
+    public string ComputerName { get; set; } = "";
+    public string Action { get; set; } = "";
+    public string Change { get; set; } = "";
+    public string ProductCode { get; set; } = "";
+    public string FileName { get; set; } = "";
+    public string DestinationFile { get; set; } = "";
+    public string ServerRoot { get; set; } = "";
+    public long Bytes { get; set; }
+
+    [JsonIgnore]
+    public string TimestampText => Timestamp.ToLocalTime().ToString("dd/MM/yyyy HH:mm");
+
+    /// <summary>
+    /// The product code is the file name up to its first hyphen: AB1-2.jpg and AB1.jpg both give
+    /// AB1.
+    /// </summary>
+    public static string GetCode(string path) {
+        var stem = Path.GetFileNameWithoutExtension(path);
+        var dash = stem.IndexOf('-');
+        return dash < 0 ? stem : stem[..dash];
+    }
+}
+
+/// <summary>Una fila de estadísticas por operador y equipo.</summary>
+public sealed class UserDailyStat {
+    public string OperatorName { get; set; } = "";
+    public string ComputerName { get; set; } = "";
+    public int Uploaded { get; set; }
+    public int DistinctCodes { get; set; }
+    public int Replaced { get; set; }
+    public int Organized { get; set; }
+}

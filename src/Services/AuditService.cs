@@ -126,7 +126,7 @@ public static partial class AuditService
 
     // Returns (rows sent, rows still pending). Malformed JSONL lines are preserved
     // in the pending file for inspection.
-    public static (int Sent, int Remaining) SyncPending(AppConfig config)
+    public static (int Sent, int Pending) SyncPending(AppConfig config)
     {
         lock (PendingLock)
         {
