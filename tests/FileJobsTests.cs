@@ -147,4 +147,18 @@ public sealed class FileJobsTests : IDisposable
         Assert.True(File.Exists(PathOf("src/AB1-1.jpg")) && File.Exists(PathOf("src/AB1-2.jpg")));
         Assert.Equal(["AB1-1.jpg", "AB1-2.jpg"], Directory.GetFiles(PathOf("src/AB1")).Select(Path.GetFileName).Order());
     }
+
+    [Fact]
+    public void ExecutePlan_StopsAfterTheCurrentFileWhenCancelled()
+    {
+        Write("src/AB1-1.jpg"); Write("src/AB1-2.jpg");
+        var plan = PhotoService.BuildOrganizationPlan(PathOf("src"), _none);
+        using var cancel = new CancellationTokenSource();
+
+        Assert.Throws<OperationCanceledException>(() =>
+            PhotoService.ExecutePlan(plan, [], null, cancel.Token, (_, _) => cancel.Cancel()));
+
+        Assert.True(File.Exists(PathOf("src/AB1/AB1-1.jpg")));
+        Assert.True(File.Exists(PathOf("src/AB1-2.jpg")) && !File.Exists(PathOf("src/AB1/AB1-2.jpg")));
+    }
 }

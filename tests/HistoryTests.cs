@@ -78,7 +78,7 @@ public sealed class HistoryTests : IDisposable
         AuditService.Record(Uploaded(code));
         File.AppendAllText(FileJobsTests.PendingFile, "{no es json\n");
 
-        Assert.Equal((0, 4), AuditService.SyncPending(new AppConfig()));
+        Assert.Equal((0, 4), AuditService.SyncPending(Config("")));
         Assert.NotEmpty(AuditService.LastSyncError);
         Assert.Equal((2, 2), AuditService.SyncPending(_config));
         Assert.Contains("Registro 2 rechazado", AuditService.LastSyncError);
