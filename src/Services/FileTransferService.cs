@@ -37,15 +37,14 @@ public static class FileTransferService
         var jobs = new List<FileJob>();
         foreach (var folder in selected)
         {
-            foreach (var file in Directory.EnumerateFiles(folder.FullPath, "*", SearchOption.AllDirectories)
-                         .Where(PhotoService.IsImage).Order(StringComparer.OrdinalIgnoreCase))
+            foreach (var file in PhotoService.Images(folder.FullPath, SearchOption.AllDirectories))
             {
                 token.ThrowIfCancellationRequested();
                 jobs.Add(new FileJob(file, Path.Combine(target, folder.Name, Path.GetRelativePath(folder.FullPath, file))));
             }
         }
         var codes = selected.Select(x => x.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        foreach (var file in Directory.EnumerateFiles(root).Where(PhotoService.IsImage).Order(StringComparer.OrdinalIgnoreCase))
+        foreach (var file in PhotoService.Images(root))
         {
             token.ThrowIfCancellationRequested();
             if (codes.Contains(AuditEntry.GetCode(file)))

@@ -24,7 +24,7 @@ public static class PhotoService
         return Path.GetFullPath(path);
     }
 
-    private static IEnumerable<string> Images(string folder, SearchOption option = SearchOption.TopDirectoryOnly) =>
+    internal static IEnumerable<string> Images(string folder, SearchOption option = SearchOption.TopDirectoryOnly) =>
         Directory.EnumerateFiles(folder, "*", option).Where(IsImage).Order(StringComparer.OrdinalIgnoreCase);
 
     public static SourceSnapshot Scan(string source, CancellationToken token)
