@@ -119,12 +119,14 @@ public sealed class FileJobsTests : IDisposable
     {
         var config = new AppConfig { SourcePath = PathOf("src"), OperatorName = "Ana", Theme = "Oscuro" };
         ConfigService.Save(config);
-        Assert.Equal(("Ana", "Oscuro", PathOf("src")), (ConfigService.Load().OperatorName, ConfigService.Load().Theme, ConfigService.Load().SourcePath));
+        var loaded = ConfigService.Load();
+        Assert.Equal(("Ana", "Oscuro", PathOf("src")), (loaded.OperatorName, loaded.Theme, loaded.SourcePath));
 
         config.Theme = "Azul";
         config.OperatorName = " ";
         ConfigService.Save(config);
-        Assert.Equal(("Claro", Environment.UserName), (ConfigService.Load().Theme, ConfigService.Load().OperatorName));
+        loaded = ConfigService.Load();
+        Assert.Equal(("Claro", Environment.UserName), (loaded.Theme, loaded.OperatorName));
     }
 
     [Fact]
