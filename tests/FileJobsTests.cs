@@ -81,7 +81,7 @@ public sealed class FileJobsTests : IDisposable
     }
 
     [Fact]
-    public void SubirAlServidor_CopiesSelectedFoldersTheirLooseImagesAndEmptyFolders()
+    public void SubirAlServidor_CopiesSelectedFoldersTheirLooseMainImagesAndEmptyFolders()
     {
         Write("src/AB1/AB1-1.jpg"); Write("src/AB1/detalle/AB1-2.jpg");
         Directory.CreateDirectory(PathOf("src/AB1/vacia"));
@@ -94,9 +94,9 @@ public sealed class FileJobsTests : IDisposable
         Assert.Equal(3, FileTransferService.EnsureSelectedFolderStructure(PathOf("src"), PathOf("server"), selected, _none));
         var report = PhotoService.ExecutePlan(plan, PhotoService.FindConflicts(plan, _none), null, _none);
 
-        Assert.Equal(["AB1/AB1-1.jpg", "AB1/detalle/AB1-2.jpg", "ab1-9.png", "AB1.jpg"],
+        Assert.Equal(["AB1/AB1-1.jpg", "AB1/detalle/AB1-2.jpg", "AB1.jpg"],
             plan.Select(x => Path.GetRelativePath(PathOf("server"), x.DestinationFile)));
-        Assert.Equal((4, 0), (report.NewFiles, report.Failed));
+        Assert.Equal((3, 0), (report.NewFiles, report.Failed));
         Assert.True(Directory.Exists(PathOf("server/AB1/vacia")));
         Assert.False(Directory.Exists(PathOf("server/CD3")));
         Assert.All(plan, x => Assert.True(File.Exists(x.SourceFile) && File.Exists(x.DestinationFile)));

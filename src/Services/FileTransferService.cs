@@ -27,8 +27,8 @@ public static class FileTransferService
 
     /// <summary>
     /// Every image of each selected folder, subfolders included, keeps its relative path under
-    /// destination\FolderName; a loose root image goes to the destination root when its code is a
-    /// selected folder. Nothing local is removed.
+    /// destination\FolderName; a loose main image in the root (its name without extension is a
+    /// selected folder's name) goes to the destination root. Nothing local is removed.
     /// </summary>
     public static List<FileJob> BuildUploadPlan(string source, string destination, List<FolderEntry> selected, CancellationToken token)
     {
@@ -47,7 +47,7 @@ public static class FileTransferService
         foreach (var file in PhotoService.Images(root))
         {
             token.ThrowIfCancellationRequested();
-            if (codes.Contains(AuditEntry.GetCode(file)))
+            if (codes.Contains(Path.GetFileNameWithoutExtension(file)))
                 jobs.Add(new FileJob(file, Path.Combine(target, Path.GetFileName(file))));
         }
         return jobs;

@@ -1,11 +1,14 @@
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 
 namespace TelviVo.Services;
 
 /// <summary>
-/// Puts the theme's brushes under the SystemColors keys that WPF's default styles read, in the
-/// application's resources, so every open window and every later dialog follows.
+/// Puts the theme's brushes under the SystemColors keys that WPF's default styles read, and implicit
+/// styles for the controls whose system faces stay light (black text on those, the theme's colours on
+/// the rest), in the application's resources, so every open window and every later dialog follows.
 /// </summary>
 public static class ThemeService
 {
@@ -22,6 +25,20 @@ public static class ThemeService
         resources[SystemColors.WindowTextBrushKey] = Brush(text);
         resources[SystemColors.ControlBrushKey] = Brush(control);
         resources[SystemColors.ControlTextBrushKey] = Brush(controlText);
+        resources[typeof(Button)] = Style(typeof(Button), Control.ForegroundProperty, Brushes.Black);
+        resources[typeof(ComboBox)] = Style(typeof(ComboBox), Control.ForegroundProperty, Brushes.Black);
+        resources[typeof(DataGridColumnHeader)] = Style(typeof(DataGridColumnHeader), Control.ForegroundProperty, Brushes.Black);
+        resources[typeof(ComboBoxItem)] = Style(typeof(ComboBoxItem), Control.ForegroundProperty, Brush(text));
+        resources[typeof(ListBox)] = Style(typeof(ListBox), Control.BackgroundProperty, Brush(window));
+        resources[typeof(DatePicker)] = Style(typeof(DatePicker), Control.ForegroundProperty, Brush(text));
+    }
+
+    private static Style Style(Type type, DependencyProperty property, Brush value)
+    {
+        var style = new Style(type);
+        style.Setters.Add(new Setter(property, value));
+        style.Seal();
+        return style;
     }
 
     private static SolidColorBrush Brush(string color)
