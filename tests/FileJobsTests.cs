@@ -25,12 +25,9 @@ public sealed class FileJobsTests : IDisposable
         return path;
     }
 
-    internal static string PendingFile => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelviVo", "registros_pendientes.jsonl");
-
     internal static void ClearPending()
     {
-        if (File.Exists(PendingFile)) File.Delete(PendingFile);
+        if (File.Exists(AuditService.PendingFile)) File.Delete(AuditService.PendingFile);
     }
 
     [Fact]
@@ -74,7 +71,7 @@ public sealed class FileJobsTests : IDisposable
         Assert.Equal("vieja 1", File.ReadAllText(PathOf("src/CD3/CD3-1.jpg")));
         Assert.False(File.Exists(PathOf("src/CD3-2.jpg")));
         Assert.Equal("nueva 2", File.ReadAllText(PathOf("src/CD3/CD3-2.jpg")));
-        var recorded = File.ReadAllLines(PendingFile).Select(x => JsonSerializer.Deserialize<AuditEntry>(x)!).ToList();
+        var recorded = File.ReadAllLines(AuditService.PendingFile).Select(x => JsonSerializer.Deserialize<AuditEntry>(x)!).ToList();
         Assert.Equal(["AB1 AB1-2.jpg Nueva", "AB1 AB1.jpg Nueva", "CD3 CD3-2.jpg Reemplazo"],
             recorded.Select(x => $"{x.ProductCode} {x.FileName} {x.Change}"));
         Assert.All(recorded, x => Assert.Equal(("Organización", "Ana"), (x.Action, x.OperatorName)));

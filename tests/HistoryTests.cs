@@ -76,13 +76,13 @@ public sealed class HistoryTests : IDisposable
         AuditService.Record(Uploaded(code));
         AuditService.Record(invalid);
         AuditService.Record(Uploaded(code));
-        File.AppendAllText(FileJobsTests.PendingFile, "{no es json\n");
+        File.AppendAllText(AuditService.PendingFile, "{no es json\n");
 
         Assert.Equal((0, 4), AuditService.SyncPending(Config("")));
         Assert.NotEmpty(AuditService.LastSyncError);
         Assert.Equal((2, 2), AuditService.SyncPending(_config));
         Assert.Contains("Registro 2 rechazado", AuditService.LastSyncError);
-        Assert.Contains("{no es json", File.ReadAllLines(FileJobsTests.PendingFile));
+        Assert.Contains("{no es json", File.ReadAllLines(AuditService.PendingFile));
         Assert.Equal(2, AuditService.SearchCode(_config, code).Count);
     }
 

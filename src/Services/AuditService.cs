@@ -17,7 +17,7 @@ public static partial class AuditService
     private const int MaxAttempts = 3;
     private const int DelayBetweenBatchesMs = 150;
 
-    private static readonly string PendingFile = Path.Combine(
+    internal static readonly string PendingFile = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelviVo", "registros_pendientes.jsonl");
     /// <summary>
     /// Guards the pending file across Record, CountPending and SyncPending so a sync rewrite never
