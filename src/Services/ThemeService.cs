@@ -20,17 +20,18 @@ public static class ThemeService
             "Femenino" => ("#FFF5F8", "#4A2040", "#F8D7E3", "#4A2040"),
             _ => ("#FFFFFF", "#000000", "#F0F0F0", "#000000")
         };
+        var (windowBrush, textBrush) = (Brush(window), Brush(text));
         var resources = Application.Current.Resources;
-        resources[SystemColors.WindowBrushKey] = Brush(window);
-        resources[SystemColors.WindowTextBrushKey] = Brush(text);
+        resources[SystemColors.WindowBrushKey] = windowBrush;
+        resources[SystemColors.WindowTextBrushKey] = textBrush;
         resources[SystemColors.ControlBrushKey] = Brush(control);
         resources[SystemColors.ControlTextBrushKey] = Brush(controlText);
         resources[typeof(Button)] = Style(typeof(Button), Control.ForegroundProperty, Brushes.Black);
         resources[typeof(ComboBox)] = Style(typeof(ComboBox), Control.ForegroundProperty, Brushes.Black);
         resources[typeof(DataGridColumnHeader)] = Style(typeof(DataGridColumnHeader), Control.ForegroundProperty, Brushes.Black);
-        resources[typeof(ComboBoxItem)] = Style(typeof(ComboBoxItem), Control.ForegroundProperty, Brush(text));
-        resources[typeof(ListBox)] = Style(typeof(ListBox), Control.BackgroundProperty, Brush(window));
-        resources[typeof(DatePicker)] = Style(typeof(DatePicker), Control.ForegroundProperty, Brush(text));
+        resources[typeof(ComboBoxItem)] = Style(typeof(ComboBoxItem), Control.ForegroundProperty, textBrush);
+        resources[typeof(ListBox)] = Style(typeof(ListBox), Control.BackgroundProperty, windowBrush);
+        resources[typeof(DatePicker)] = Style(typeof(DatePicker), Control.ForegroundProperty, textBrush);
     }
 
     private static Style Style(Type type, DependencyProperty property, Brush value)
