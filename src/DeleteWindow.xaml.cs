@@ -25,8 +25,8 @@ public partial class DeleteWindow : Window
     /// </summary>
     private CancellationTokenSource? _previewCancel;
     /// <summary>
-    /// Set while a scan or move runs; Search, Close and Delete return early so two operations never
-    /// overlap.
+    /// Set while a scan or move runs; Search, Close and Delete return early and the title bar
+    /// cannot close the window, so two operations never overlap and no result is lost.
     /// </summary>
     private bool _working;
 
@@ -40,6 +40,8 @@ public partial class DeleteWindow : Window
         FilesList.ItemsSource = _items;
         // Stops any in-flight preview read when the window closes.
         Closed += (_, _) => { _previewCancel?.Cancel(); _previewCancel?.Dispose(); };
+        // A finished move closes through DialogResult while _working is still set.
+        Closing += (_, e) => e.Cancel = _working && DialogResult is null;
     }
 
     private void SetBusy(bool busy)

@@ -62,7 +62,10 @@ public partial class MainWindow : Window
     {
         try
         {
-            var result = await Task.Run(() => AuditService.SyncPending(_config));
+            // The worker gets a copy of the access values, so a Settings save made meanwhile
+            // cannot pair a new URL with the old key.
+            var config = new AppConfig { AuditApiUrl = _config.AuditApiUrl, AuditApiKeyProtected = _config.AuditApiKeyProtected };
+            var result = await Task.Run(() => AuditService.SyncPending(config));
             if (result.Sent > 0) AddLog($"Se enviaron {result.Sent} registros pendientes al hosting.");
             if (result.Pending > 0) AddLog($"Hay {result.Pending} registros pendientes. Revisá la conexión al historial web.");
         }
@@ -118,6 +121,7 @@ public partial class MainWindow : Window
             if (!BeginOperation("Descargando actualización de CA Fotos...")) return;
             try
             {
+                var token = _activeOperation!.Token;
                 var progress = new Progress<int>(percent =>
                 {
                     ProgressIndicator.Value = percent;
@@ -127,12 +131,18 @@ public partial class MainWindow : Window
                 // Velopack reports progress from a background thread. Routing it through a
                 // Progress<int> created on the UI thread marshals the updates back to the
                 // controls.
-                await manager.DownloadUpdatesAsync(update, p => ((IProgress<int>)progress).Report(p));
+                await manager.DownloadUpdatesAsync(update, p => ((IProgress<int>)progress).Report(p), token);
+                token.ThrowIfCancellationRequested();
                 // ApplyUpdatesAndRestart exits the process, so the configuration is saved before
                 // it. The Closing handler cannot be relied on to run.
                 SaveConfiguration();
                 StatusText.Text = "Instalando actualización y reiniciando...";
                 manager.ApplyUpdatesAndRestart(update);
+            }
+            catch (OperationCanceledException)
+            {
+                StatusText.Text = "Actualización cancelada.";
+                AddLog(StatusText.Text);
             }
             finally
             {

@@ -77,9 +77,8 @@ namespace TelviVo
                     "CA Fotos", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            _config.AuditApiUrl = apiUrl;
             // Protection runs before any other field is assigned, so on failure _config keeps its
-            // old key, operator and theme; only AuditApiUrl has already changed.
+            // old URL, key, operator and theme.
             try { _config.AuditApiKeyProtected = SecretService.Protect(ApiKeyBox.Password.Trim()); }
             catch (Exception ex)
             {
@@ -87,6 +86,7 @@ namespace TelviVo
                     "CA Fotos", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            _config.AuditApiUrl = apiUrl;
             _config.OperatorName = operatorName;
             // Falls back to "Claro" when nothing is selected, matching the default
             // ConfigService.Load applies.
