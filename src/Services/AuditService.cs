@@ -249,7 +249,7 @@ public static partial class AuditService
             // on that page.
             var (url, key) = Credentials(config);
             using var request = Request(HttpMethod.Get, url, key,
-                $"action=range{query}&limit={500}&offset={offset}");
+                $"action=range{query}&limit=500&offset={offset}");
             using var response = Client.Send(request);
             if (!response.IsSuccessStatusCode)
             {
