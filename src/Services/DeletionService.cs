@@ -39,8 +39,8 @@ public static class DeletionService
   private static ServerFile InspectFile(string root, string path)
   {
     RejectLink(path);
-    var i = new FileInfo(path);
-    return new ServerFile(path, Path.GetRelativePath(root, path), i.Length, i.LastWriteTimeUtc);
+    var info = new FileInfo(path);
+    return new ServerFile(path, Path.GetRelativePath(root, path), info.Length, info.LastWriteTimeUtc);
   }
 
   public static DeletionSnapshot Scan(string rootPath, string productCode, CancellationToken token)
